@@ -16,8 +16,8 @@ namespace Zallanor
 {
     public partial class MapPanel : UserControl
     {
-        const string ListUrl = "http://203.0.113.10/maptxt/mapAll.txt";
-        const string MapBaseUrl = "http://203.0.113.10/Map/";
+        static readonly string ListUrl = ToolPackages.Server + "maptxt/mapAll.txt";
+        static readonly string MapBaseUrl = ToolPackages.Server + "Map/";
         const long MaxMapBytes = 64L * 1024 * 1024;
 
         static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };

@@ -1,0 +1,13 @@
+namespace Zallanor.Hotkey
+{
+    // Trạng thái bộ phím tắt mà thẻ Phím tắt hiển thị.
+    public enum HotkeyState
+    {
+        Off,
+        Waiting,
+        Active,
+        Paused,
+        Chatting,
+        NeedAdmin
+    }
+}
