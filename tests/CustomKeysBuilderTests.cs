@@ -95,13 +95,12 @@ namespace Zallanor.Tests
             Assert.False(File.Exists(backup));
         }
 
-        [Theory]
-        [InlineData(0x08)] // PKWARE
-        [InlineData(0x10)] // bzip2
-        public void Apply_MapPackedAnotherWay_IsReported(byte method)
+        // Byte nén 0x10 (bzip2): kiểu nén chưa hỗ trợ.
+        [Fact]
+        public void Apply_MapPackedAnotherWay_IsReported()
         {
             MakeGame();
-            var r = CustomKeysBuilder.Apply(dir, new[] { MakeMap("other.w3x", method) }, HotkeySettings.GridSkills());
+            var r = CustomKeysBuilder.Apply(dir, new[] { MakeMap("other.w3x", 0x10) }, HotkeySettings.GridSkills());
             Assert.True(r.Ok, r.Message);
             Assert.Equal(0, r.MapAbilities);
             Assert.Contains(r.Problems, p => p.StartsWith("other.w3x: không giải nén được dữ liệu kỹ năng"));

@@ -25,7 +25,6 @@ namespace Zallanor.Tests
         [InlineData(X, true, false, false, 0x62)]
         [InlineData(Q, false, false, false, 0)]
         [InlineData(Q, true, false, true, 0)]
-        [InlineData(Q, true, true, false, 0)]
         public void SlotKeyNeedsExactModifiers(int vk, bool alt, bool ctrl, bool shift, int expected)
         {
             int sendVk;

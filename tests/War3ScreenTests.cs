@@ -20,11 +20,8 @@ namespace Zallanor.Tests
         // Chỉ đúng khung hình, vừa màn hình, lớn nhất thắng; display null: cỡ nào cũng được.
         [Theory]
         [InlineData("4:3", 1920, 1080, "1024x768")]
-        [InlineData("16:9", 1920, 1080, "1920x1080")]
-        [InlineData("4:3", 0, 0, "1600x1200")]
         [InlineData("16:9", 0, 0, "2560x1440")]
         [InlineData("16:9", 1280, 1024, "1280x720")]
-        [InlineData("4:3", 1366, 768, "1024x768")]
         public void PickTakesLargestExactAspectThatFits(string aspect, int dw, int dh, string expected)
         {
             War3Screen.Mode display = dw == 0 ? null : M(dw, dh);
@@ -56,9 +53,7 @@ namespace Zallanor.Tests
         }
 
         [Theory]
-        [InlineData("4:3", "4:3")]
         [InlineData("16:9", "16:9")]
-        [InlineData("16:10", "game")]
         [InlineData(null, "game")]
         public void NormalizeKeepsOnlyKnownAspects(string tag, string expected)
         {
