@@ -76,8 +76,8 @@ namespace Zallanor.Tests
             Assert.StartsWith(CustomKeysBuilder.Marker, text);
             Assert.Contains("[CmdMove]\nHotkey=Q\n\n", text);
             Assert.Contains("[CmdStop]\nHotkey=W\n\n", text);
-            Assert.Contains("[AHbz]\nHotkey=Z\nResearchhotkey=Z\nUnhotkey=Z\n", text);
-            Assert.Contains("[A000]\nHotkey=Z\nResearchhotkey=Z\nUnhotkey=Z\n", text);
+            Assert.Contains("[AHbz]\nHotkey=Z\nResearchhotkey=Q\nUnhotkey=Z\n", text);
+            Assert.Contains("[A000]\nHotkey=Z\nResearchhotkey=Q\nUnhotkey=Z\n", text);
             Assert.Contains("[AHwe]\nHotkey=D\nResearchhotkey=D\nUnhotkey=V\n", text);
         }
 

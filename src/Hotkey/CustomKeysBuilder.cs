@@ -352,10 +352,11 @@ namespace Zallanor.Hotkey
                 sb.Append('[').Append(kv.Key).AppendLine("]");
                 sb.Append("Hotkey=").AppendLine(key);
                 // Ids starting with "Cmd" get only Hotkey. Every other id also gets
-                // Researchhotkey, set to the main key, and Unhotkey.
+                // Researchhotkey, the key of the Researchbuttonpos cell or else the main key, and
+                // Unhotkey.
                 if (!kv.Key.StartsWith("Cmd", StringComparison.OrdinalIgnoreCase))
                 {
-                    sb.Append("Researchhotkey=").AppendLine(key);
+                    sb.Append("Researchhotkey=").AppendLine(KeyAt(grid, b.RX, b.RY) ?? key);
                     sb.Append("Unhotkey=").AppendLine(resKey);
                 }
                 sb.AppendLine();
