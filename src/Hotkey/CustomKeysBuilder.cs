@@ -348,7 +348,7 @@ namespace Zallanor.Hotkey
                 // The unlearn key follows Unbuttonpos when that cell has a key and falls back to
                 // the main key otherwise. For example, Buttonpos 0,0 with key Q and Unbuttonpos
                 // 3,2 with no key writes Unhotkey=Q.
-                string resKey = ButtonInfo.InGrid(b.UX, b.UY) ? (KeyAt(grid, b.UX, b.UY) ?? key) : key;
+                string unKey = ButtonInfo.InGrid(b.UX, b.UY) ? (KeyAt(grid, b.UX, b.UY) ?? key) : key;
                 sb.Append('[').Append(kv.Key).AppendLine("]");
                 sb.Append("Hotkey=").AppendLine(key);
                 // Ids starting with "Cmd" get only Hotkey. Every other id also gets
@@ -357,7 +357,7 @@ namespace Zallanor.Hotkey
                 if (!kv.Key.StartsWith("Cmd", StringComparison.OrdinalIgnoreCase))
                 {
                     sb.Append("Researchhotkey=").AppendLine(KeyAt(grid, b.RX, b.RY) ?? key);
-                    sb.Append("Unhotkey=").AppendLine(resKey);
+                    sb.Append("Unhotkey=").AppendLine(unKey);
                 }
                 sb.AppendLine();
                 // Counts only sections actually written; Apply reports this number.
